@@ -71,6 +71,27 @@ namespace MiOS_Subsystem5
     }
 
     // =========================================================================
+    // FILE ENTRY CLASS
+    // =========================================================================
+    public class FileEntry
+    {
+        public string Name  { get; set; }
+        public bool   IsDir { get; set; }
+        public uint   Size  { get; set; }
+    }
+
+    // =========================================================================
+    // USER CLASS
+    // =========================================================================
+    public class User
+    {
+        public uint   Id       { get; set; }
+        public string Name     { get; set; }
+        public bool   IsTemp   { get; set; }
+        public bool   IsActive { get; set; }
+    }
+
+    // =========================================================================
     // PANIC INFO STRUCT
     // =========================================================================
     public struct PanicInfo
