@@ -119,6 +119,7 @@ namespace MiOS_Subsystem5 {
             InitFilesystem();
             SetConfigDefaults();
 
+            Show();
             DrawBootLogo();
 
             // Repeated after the init calls so the session always starts logged in as the main
@@ -254,8 +255,7 @@ namespace MiOS_Subsystem5 {
                 "[SYSTEM BOOT MGR] Welcome to system!"
             };
 
-            // Each boot line is drawn and pushed to the screen with a 50 ms pause. This blocks the
-            // constructor, so the form shows only after the whole sequence ends.
+            // Each boot line is drawn and pushed to the shown form with a 50 ms pause.
             int y = 80;
             foreach (string msg in messages) {
                 _gfx.DrawText(20, y, msg, MiOSColor.FromRgb(200, 200, 200).ToUint());

@@ -14,7 +14,6 @@ namespace MiOS_Subsystem5.Tests {
         readonly PictureBox _screen;
 
         public MiOSWindowTests() {
-            _win.Show();
             _screen = (PictureBox)Field("_screen");
         }
 
@@ -44,8 +43,13 @@ namespace MiOS_Subsystem5.Tests {
         }
 
         [Fact]
-        public void BootShowsBannerAndPrompt() {
-            Assert.Equal(new Size(800, 630), _win.ClientSize);
+        public void BootShowsLogBannerAndPrompt() {
+            // The constructor shows the window itself, and its last picture is the boot log's 24th line at y=540.
+            Assert.True(_win.Visible);
+            Bitmap boot = (Bitmap)_screen.Image;
+            bool lit = false;
+            for (int x = 20; x < 300; x++) lit |= boot.GetPixel(x, 546).G > 100;
+            Assert.True(lit);
             Assert.Equal("Dos-Shell-sys 1.0.0.0", History[0]);
             Assert.Equal("Welcome to KRNL 6.0.0", History[1]);
             Assert.Equal(new[] { "mios-kernel:~# ", "" }, Run(""));
