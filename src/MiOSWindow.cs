@@ -65,7 +65,7 @@ namespace MiOS_Subsystem5 {
         bool _panicActive;
         PanicInfo _panicData;
 
-        // Ticks since boot
+        // Environment.TickCount at boot
         int _bootTicks;
 
         // CD-ROM
@@ -96,7 +96,7 @@ namespace MiOS_Subsystem5 {
             _tedRow = 0; _tedCol = 0; _tedLine = 0;
             _panicActive = false;
             _panicData = new PanicInfo(0x002C0000, "System Central kernel", "dos-shell-sys 1.0.0.0");
-            _bootTicks = 0;
+            _bootTicks = Environment.TickCount;
             _cdPresent = false;
 
             this.Text = "MiOS Kernel - Subsystem 5";
@@ -639,9 +639,9 @@ namespace MiOS_Subsystem5 {
                            "keyboard.rs           keyboard";
 
                 case "uptime":
-                    // Example: 372000 ticks is 3720 seconds, 62 minutes, 1 hour, giving "0d 1h
-                    // 2m".
-                    int seconds = _bootTicks / 100;
+                    // Example: 3720000 ms since boot is 3720 seconds, 62 minutes, 1 hour, giving
+                    // "0d 1h 2m".
+                    int seconds = (Environment.TickCount - _bootTicks) / 1000;
                     int minutes = seconds / 60;
                     int hoursVal = minutes / 60;
                     int days = hoursVal / 24;
@@ -843,10 +843,6 @@ namespace MiOS_Subsystem5 {
         }
 
         void Timer_Tick(object sender, EventArgs e) {
-            // At a 10 ms interval this counts about 100 ticks per second, which the uptime command
-            // relies on; WinForms timers may fire less often, so uptime can run slow.
-            _bootTicks++;
-
             // While panicked, nothing is redrawn, so the panic screen painted by the command stays
             // on screen until Escape clears the flag.
             if (_panicActive) {
@@ -985,7 +981,7 @@ namespace MiOS_Subsystem5 {
                 // the same banner the constructor pushes.
                 if (_panicActive) {
                     _panicActive = false;
-                    _bootTicks = 0;
+                    _bootTicks = Environment.TickCount;
                     ClearHistory();
                     PushHistory("Dos-Shell-sys 1.0.0.0");
                     PushHistory("Welcome to KRNL 6.0.0");
