@@ -993,6 +993,9 @@ namespace MiOS_Subsystem5 {
                     PushHistory("0 configurations, bootloader GNU GRUB");
                     PushHistory("Type 'help' to get a list of all available commands.");
                     PushHistory("");
+                } else if (_tedActive) {
+                    // Escape leaves TED the way "/ted --stop" does, before its KeyPress arrives.
+                    PushHistory(ExecCommand("/ted --stop"));
                 }
             }
         }
