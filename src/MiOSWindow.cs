@@ -221,12 +221,12 @@ namespace MiOS_Subsystem5 {
         void DrawBootLogo() {
             _gfx.Clear(MiOSColor.Black.ToUint());
 
-            string z = "MiOS Kernel";
+            string title = "MiOS Kernel";
             // Centering assumes 8 pixels per character, as every other text-layout calculation
             // here does.
-            int zWidth = z.Length * 8;
-            int zx = (SCREEN_WIDTH - zWidth) / 2;
-            _gfx.DrawText(zx, 20, z, MiOSColor.FromRgb(102, 102, 102).ToUint());
+            int titleWidth = title.Length * 8;
+            int titleX = (SCREEN_WIDTH - titleWidth) / 2;
+            _gfx.DrawText(titleX, 20, title, MiOSColor.FromRgb(102, 102, 102).ToUint());
 
             string[] messages = {
                 "[SYSTEM BOOT MGR] Initializing VESA framebuffer...",
@@ -643,9 +643,9 @@ namespace MiOS_Subsystem5 {
                     // "0d 1h 2m".
                     int seconds = (Environment.TickCount - _bootTicks) / 1000;
                     int minutes = seconds / 60;
-                    int hoursVal = minutes / 60;
-                    int days = hoursVal / 24;
-                    return days + "d " + (hoursVal % 24) + "h " + (minutes % 60) + "m";
+                    int hours = minutes / 60;
+                    int days = hours / 24;
+                    return days + "d " + (hours % 24) + "h " + (minutes % 60) + "m";
 
                 case "about":
                     return "MiOS - Free Kernel\n" +
