@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
-
-using MiOS_Subsystem5;
 
 namespace MiOS_Subsystem5 {
     public class MiOSWindow : Form {
